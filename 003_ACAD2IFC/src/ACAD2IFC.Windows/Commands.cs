@@ -241,6 +241,7 @@ namespace ACAD2IFC
             catch (System.Exception ex) { WriteMessage("\nACAD2IFC: could not read " + fileName + " — " + ex.Message); return; }
 
             LicenseStatus res = AppLicense.Manager.Install(text);
+            AppLicense.Reset();
             WriteMessage("\nACAD2IFC licence: " + res.State + " — " + res.Message);
         }
 
