@@ -97,30 +97,30 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class Line : Curve
     {
-        public Line(Point3d start, Point3d end) { Start = start; End = end; }
-        private Point3d Start, End;
+        private Point3d _start, _end;
+        public Line(Point3d start, Point3d end) { _start = start; _end = end; }
         internal override string DxfName => "LINE";
-        public override Point3d StartPoint => Start;
-        public override Point3d EndPoint => End;
+        public override Point3d StartPoint => _start;
+        public override Point3d EndPoint => _end;
         public override double StartParam => 0;
-        public override double EndParam => Start.GetVectorTo(End).Length;
+        public override double EndParam => _start.GetVectorTo(_end).Length;
         public override Point3d GetPointAtParameter(double value) =>
-            Start + (EndParam == 0 ? 0 : value / EndParam) * Start.GetVectorTo(End);
-        internal override void Move(Vector3d offset) { Start += offset; End += offset; }
+            _start + (EndParam == 0 ? 0 : value / EndParam) * _start.GetVectorTo(_end);
+        internal override void Move(Vector3d offset) { _start += offset; _end += offset; }
     }
 
     /// <summary>A circle or arc in a plane parallel to XY; the parameter is the angle.</summary>
     public class Circle : Curve
     {
-        public Circle(Point3d center, double radius) { Center = center; Radius = radius; }
-        public Point3d Center { get; private set; }
-        public double Radius { get; }
+        private Point3d _center;
+        private readonly double _radius;
+        public Circle(Point3d center, double radius) { _center = center; _radius = radius; }
         internal override string DxfName => "CIRCLE";
         public override double StartParam => 0;
         public override double EndParam => 2 * Math.PI;
         public override Point3d GetPointAtParameter(double value) =>
-            new Point3d(Center.X + Radius * Math.Cos(value), Center.Y + Radius * Math.Sin(value), Center.Z);
-        internal override void Move(Vector3d offset) { Center += offset; }
+            new Point3d(_center.X + _radius * Math.Cos(value), _center.Y + _radius * Math.Sin(value), _center.Z);
+        internal override void Move(Vector3d offset) { _center += offset; }
     }
 
     public sealed class Arc : Circle
@@ -162,7 +162,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class DBText : Entity
     {
         public Point3d Position { get; private set; }
-        public string TextString { get; set; }
+        public string TextString { get; }
         public DBText(Point3d position, string text) { Position = position; TextString = text; }
         internal override string DxfName => "TEXT";
         internal override void Move(Vector3d offset) { Position += offset; }
@@ -215,13 +215,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class BlockReference : Entity
     {
         private readonly List<Entity> _definition;
-        public BlockReference(Point3d position, List<Entity> definition) { Position = position; _definition = definition; }
-        public Point3d Position { get; private set; }
+        private Point3d _position;
+        public BlockReference(Point3d position, List<Entity> definition) { _position = position; _definition = definition; }
         internal override string DxfName => "INSERT";
-        internal override void Move(Vector3d offset) { Position += offset; }
+        internal override void Move(Vector3d offset) { _position += offset; }
         public override void Explode(DBObjectCollection entitySet)
         {
-            var offset = new Point3d(0, 0, 0).GetVectorTo(Position);
+            var offset = new Point3d(0, 0, 0).GetVectorTo(_position);
             foreach (var e in _definition) entitySet.Add(e.CopyMoved(offset));
         }
     }
@@ -240,7 +240,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Database(bool buildDefaultDrawing, bool noDocument) { ModelSpace = new BlockTableRecord { Owner = this }; }
         internal readonly BlockTableRecord ModelSpace;
         public string Filename { get; private set; } = "";
-        public UnitsValue Insunits { get; set; }
+        public UnitsValue Insunits { get; internal set; }
         public double Facetres { get; set; } = 0.5;
         public TransactionManager TransactionManager => new TransactionManager();
 

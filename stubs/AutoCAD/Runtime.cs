@@ -26,8 +26,7 @@ namespace Autodesk.AutoCAD.Runtime
 
     public class Exception : System.Exception
     {
-        public Exception(ErrorStatus status) : base(status.ToString()) { ErrorStatus = status; }
-        public ErrorStatus ErrorStatus { get; }
+        public Exception(ErrorStatus status) : base(status.ToString()) { }
     }
 
     /// <summary>Run-time class of an object: its class name and DXF name.</summary>
