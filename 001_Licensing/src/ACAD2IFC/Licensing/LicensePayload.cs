@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace ACAD2IFC.Licensing
 {
@@ -8,11 +9,6 @@ namespace ACAD2IFC.Licensing
         string Customer, string? Machine, bool Trial,
         DateTime ValidUntil, DateTime UpdatesUntil, IReadOnlyCollection<string> Features)
     {
-        public bool Grants(string feature)
-        {
-            foreach (var f in Features)
-                if (string.Equals(f, feature, StringComparison.OrdinalIgnoreCase)) return true;
-            return false;
-        }
+        public bool Grants(string feature) => Features.Contains(feature, StringComparer.OrdinalIgnoreCase);
     }
 }
