@@ -62,6 +62,7 @@ namespace Host
                 Application.DoEvents();
                 Thread.Sleep(10);
             }
+            Application.DoEvents(); // takes down the windows of the forms that have just closed
         }
     }
 }
