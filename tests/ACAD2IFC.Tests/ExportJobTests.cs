@@ -153,7 +153,9 @@ namespace ACAD2IFC.Tests
         {
             Sandbox.Clean();
             Sandbox.Open("");
-            foreach (var name in new[] { "a.dwg", "sub/b.dwg", "sub/c.dwg" })
+            Directory.CreateDirectory(MeshSettings.ConfigFolder);
+            File.WriteAllText(MeshSettings.FilePath, "UseOriginalFilename;True\n");
+            foreach (var name in new[] { "a.dwg", "sub/a.dwg", "sub/b.dwg", "sub/c.dwg" })
                 Sandbox.Drawing(Path.Combine("folder", name), "<point position='0,0,0'/>");
             string[] listed = null;
             string finalStatus = null;
@@ -181,11 +183,10 @@ namespace ACAD2IFC.Tests
 
             Sandbox.Run(Commands.ExportBatchFolder);
 
-            Assert.Equal(new[] { "a.dwg", "sub/b.dwg", "sub/c.dwg" }, listed);
+            Assert.Equal(new[] { "a.dwg", "sub/a.dwg", "sub/b.dwg", "sub/c.dwg" }, listed);
             Assert.Equal("MessageBoxForm", finalStatus);
-            Assert.Single(Sandbox.Outputs("ACAD2IFC_a_*.ifc"));
-            Assert.Single(Sandbox.Outputs("ACAD2IFC_b_*.ifc"));
-            Assert.Empty(Sandbox.Outputs("ACAD2IFC_c_*"));
+            Assert.Equal(new[] { "a.ifc", "a_2.ifc", "b.ifc" }, Sandbox.Outputs("*.ifc").Select(Path.GetFileName).OrderBy(f => f));
+            Assert.Empty(Sandbox.Outputs("c.*"));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using ACAD2IFC.Export;
 using Xunit;
 
@@ -23,7 +24,7 @@ namespace ACAD2IFC.Tests
 
             Assert.Contains("FILE_DESCRIPTION(('Bridge O''Neil'), '2;1');", writer.Lines);
             Assert.Contains(writer.Lines, l => l.StartsWith("#23=IFCSITE(") && l.Contains(",#7,'site',"));   // empty: first field
-            Assert.Contains(writer.Lines, l => l.Contains("IFCANNOTATION(") && l.Contains(",'Line 1 Line 2','it''s',"));
+            Assert.Contains(writer.Lines, l => Regex.IsMatch(l, @"=IFCANNOTATION\('[^']+',#7,'Line 1 Line 2','it''s',\$,#\d+,#\d+\);$"));
         }
 
         [Fact]

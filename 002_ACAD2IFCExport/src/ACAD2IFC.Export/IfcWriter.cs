@@ -264,7 +264,7 @@ public sealed class IfcWriter
         string g = NewGuid();
         local.Add($"#{rCs}=IFCRELCONTAINEDINSPATIALSTRUCTURE('{g}',#7,$,$,(#{rSa}),#23);");
         g = PartGuidOrNew(props);
-        local.Add($"#{rSa}=IFCANNOTATION('{g}',#7,'{elemLabel}','{Esc(text)}',$,#{spLp},#{repG},$);");
+        local.Add($"#{rSa}=IFCANNOTATION('{g}',#7,'{elemLabel}','{Esc(text)}',$,#{spLp},#{repG});");
         local.Add($"#{spLp}=IFCLOCALPLACEMENT(#24,#{spAx});");
         local.Add($"#{spAx}=IFCAXIS2PLACEMENT3D(#{spL},#{spCp},#{spDz});");
         local.Add($"#{spL}=IFCCARTESIANPOINT((0.0000000,0.0000000,0.0000000));");

@@ -291,6 +291,7 @@ namespace ACAD2IFC
             int? maxEntities = AppLicense.Limits.MaxEntitiesPerExport;
             int? maxFiles    = AppLicense.Limits.MaxBatchFiles;
             Database original = HostApplicationServices.WorkingDatabase;
+            var usedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase); // same-named drawings from subfolders
             int index = 0;
             foreach (string file in dwgFiles)
             {
@@ -321,7 +322,9 @@ namespace ACAD2IFC
                     }
 
                     Directory.CreateDirectory(OutputFolder);
-                    string[] bp = MakeOutputPaths(tag, tag, settings);
+                    string outName = tag;
+                    for (int n = 2; !usedNames.Add(outName); n++) outName = tag + "_" + n;
+                    string[] bp = MakeOutputPaths(outName, outName, settings);
                     string path = bp[0];
                     string objPath = bp[1];
                     string mtlPath = bp[2];

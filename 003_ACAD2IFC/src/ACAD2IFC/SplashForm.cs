@@ -71,7 +71,10 @@ namespace ACAD2IFC
             try
             {
                 using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream(logicalName))
-                    return s == null ? null : Image.FromStream(s);
+                {
+                    if (s == null) return null;
+                    using (Image img = Image.FromStream(s)) return new Bitmap(img); // copia: el flujo se cierra aquí
+                }
             }
             catch
             {
