@@ -15,7 +15,7 @@ public sealed class IfcWriter
 {
     public List<string> Lines { get; } = new();
 
-    private int _c1 = 0;
+    private int _lastId = 0;
     private const string IfcB64Chars =
         "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz_$";
 
@@ -90,7 +90,7 @@ public sealed class IfcWriter
         Lines.Add("ISO-10303-21;");
         Lines.Add("HEADER;");
         var fi = ifcProps[0].Split(';');
-        Lines.Add($"FILE_DESCRIPTION((\'{Esc(Field(fi, 1, "ACAD2IFC"))}\'), '2;1');");
+        Lines.Add($"FILE_DESCRIPTION(('{Esc(Field(fi, 1, "ACAD2IFC"))}'), '2;1');");
         Lines.Add($"FILE_NAME('Export_V1','{DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture)}',(''),('',''),'','ACAD2IFC','');");
         Lines.Add("FILE_SCHEMA(('IFC2X3'));");
         Lines.Add("ENDSEC;");
@@ -131,7 +131,7 @@ public sealed class IfcWriter
         Lines.Add("#29=IFCPOSTALADDRESS($,$,$,$,(''),$,'','','','');");
         string relGuid = NewGuid();
         Lines.Add($"#30=IFCRELAGGREGATES('{relGuid}',#7,$,$,#1,(#23));");
-        _c1 = 30; // continue numbering locally
+        _lastId = 30; // continue numbering locally
     }
 
     public void WriteFooter()
@@ -149,69 +149,69 @@ public sealed class IfcWriter
         string partGuid = PropOr(props, "Part GUID", "");
         string guidRef = string.IsNullOrEmpty(partGuid) ? "$" : $"'{Esc(partGuid)}'";
         var local = new List<string>();
-        int rCs = Alloc(), rSb = Alloc(), rAm = Alloc();
-        int mls = Alloc(), ml = Alloc(), mat = Alloc(), mdr = Alloc(), sr = Alloc();
-        int si = Alloc(), psa = Alloc(), ss = Alloc(), ssr = Alloc(), rgb = Alloc();
-        int spLp = Alloc(), spAx = Alloc(), spL = Alloc(), spCp = Alloc(), spDz = Alloc();
-        int shl = Alloc(), repG = Alloc(), shpRep = Alloc(), brpFb = Alloc();
-        int sty = Alloc(), stPsa = Alloc(), s1 = Alloc(), stM1 = Alloc(), pahM = Alloc();
+        int containedRel = Alloc(), proxy = Alloc(), materialRel = Alloc();
+        int layerSet = Alloc(), materialLayer = Alloc(), material = Alloc(), materialDefRep = Alloc(), styledRep = Alloc();
+        int styledItem = Alloc(), styleAssignment = Alloc(), surfaceStyle = Alloc(), rendering = Alloc(), colour = Alloc();
+        int placement = Alloc(), axisPlacement = Alloc(), origin = Alloc(), zAxis = Alloc(), xAxis = Alloc();
+        int shell = Alloc(), productShape = Alloc(), shapeRep = Alloc(), brep = Alloc();
+        int brepStyledItem = Alloc(), brepStyleAssignment = Alloc(), brepSurfaceStyle = Alloc(), brepRendering = Alloc(), brepColour = Alloc();
 
         // [Ifc container] <- {Ifc element product proxy} -> [Ifc local placement {origin+zDir+xDir} + Ifc polyloop(vertice 1-2-3)]
         string g = NewGuid();
-        local.Add($"#{rCs}=IFCRELCONTAINEDINSPATIALSTRUCTURE('{g}',#7,$,$,(#{rSb}),#23);");
+        local.Add($"#{containedRel}=IFCRELCONTAINEDINSPATIALSTRUCTURE('{g}',#7,$,$,(#{proxy}),#23);");
         g = PartGuidOrNew(props);
-        local.Add($"#{rSb}=IFCBUILDINGELEMENTPROXY('{g}',#7,'{elemLabel}','',$,#{spLp},#{repG},{guidRef},.ELEMENT.);");
+        local.Add($"#{proxy}=IFCBUILDINGELEMENTPROXY('{g}',#7,'{elemLabel}','',$,#{placement},#{productShape},{guidRef},.ELEMENT.);");
         g = NewGuid();
-        local.Add($"#{rAm}=IFCRELASSOCIATESMATERIAL('{g}',#7,$,$,(#{rSb}),#{mls});");
-        local.Add($"#{mls}=IFCMATERIALLAYERSET((#{ml}),'ACAD2IFC Material Layer Set');");
-        local.Add($"#{ml}=IFCMATERIALLAYER(#{mat},2.0440004,$);");
-        local.Add($"#{mat}=IFCMATERIAL('{elemLabel}');");
-        local.Add($"#{mdr}=IFCMATERIALDEFINITIONREPRESENTATION($,$,(#{sr}),#{mat});");
-        local.Add($"#{sr}=IFCSTYLEDREPRESENTATION(#22,'Style','Material',(#{si}));");
-        local.Add($"#{si}=IFCSTYLEDITEM($,(#{psa}),$);");
-        local.Add($"#{psa}=IFCPRESENTATIONSTYLEASSIGNMENT((#{ss}));");
-        local.Add($"#{ss}=IFCSURFACESTYLE('{elemLabel}',.BOTH.,(#{ssr}));");
-        local.Add($"#{ssr}=IFCSURFACESTYLERENDERING(#{rgb},$,$,$,$,$,$,$,.NOTDEFINED.);");
-        local.Add($"#{rgb}=IFCCOLOURRGB($,{Rgb(color.R)},{Rgb(color.G)},{Rgb(color.B)});");
-        local.Add($"#{spLp}=IFCLOCALPLACEMENT(#24,#{spAx});");
-        local.Add($"#{spAx}=IFCAXIS2PLACEMENT3D(#{spL},#{spCp},#{spDz});");
-        local.Add($"#{spL}=IFCCARTESIANPOINT((0.0000000,0.0000000,0.0000000));");
-        local.Add($"#{spCp}=IFCDIRECTION((0.0000000,0.0000000,1.0000000));");
-        local.Add($"#{spDz}=IFCDIRECTION((1.0000000,0.0000000,0.0000000));");
-        local.Add($"#{repG}=IFCPRODUCTDEFINITIONSHAPE($,$,(#{shpRep}));");
-        local.Add($"#{shpRep}=IFCSHAPEREPRESENTATION(#22,'Body','Brep',(#{brpFb}));");
-        local.Add($"#{brpFb}=IFCFACETEDBREP(#{shl});");
-        local.Add($"#{sty}=IFCSTYLEDITEM(#{brpFb},(#{stPsa}),$);");
-        local.Add($"#{stPsa}=IFCPRESENTATIONSTYLEASSIGNMENT((#{s1}));");
-        local.Add($"#{s1}=IFCSURFACESTYLE($,.BOTH.,(#{stM1}));");
-        local.Add($"#{stM1}=IFCSURFACESTYLERENDERING(#{pahM},$,$,$,$,$,$,$,.NOTDEFINED.);");
-        local.Add($"#{pahM}=IFCCOLOURRGB($,{Rgb(color.R)},{Rgb(color.G)},{Rgb(color.B)});");
+        local.Add($"#{materialRel}=IFCRELASSOCIATESMATERIAL('{g}',#7,$,$,(#{proxy}),#{layerSet});");
+        local.Add($"#{layerSet}=IFCMATERIALLAYERSET((#{materialLayer}),'ACAD2IFC Material Layer Set');");
+        local.Add($"#{materialLayer}=IFCMATERIALLAYER(#{material},2.0440004,$);");
+        local.Add($"#{material}=IFCMATERIAL('{elemLabel}');");
+        local.Add($"#{materialDefRep}=IFCMATERIALDEFINITIONREPRESENTATION($,$,(#{styledRep}),#{material});");
+        local.Add($"#{styledRep}=IFCSTYLEDREPRESENTATION(#22,'Style','Material',(#{styledItem}));");
+        local.Add($"#{styledItem}=IFCSTYLEDITEM($,(#{styleAssignment}),$);");
+        local.Add($"#{styleAssignment}=IFCPRESENTATIONSTYLEASSIGNMENT((#{surfaceStyle}));");
+        local.Add($"#{surfaceStyle}=IFCSURFACESTYLE('{elemLabel}',.BOTH.,(#{rendering}));");
+        local.Add($"#{rendering}=IFCSURFACESTYLERENDERING(#{colour},$,$,$,$,$,$,$,.NOTDEFINED.);");
+        local.Add($"#{colour}=IFCCOLOURRGB($,{Rgb(color.R)},{Rgb(color.G)},{Rgb(color.B)});");
+        local.Add($"#{placement}=IFCLOCALPLACEMENT(#24,#{axisPlacement});");
+        local.Add($"#{axisPlacement}=IFCAXIS2PLACEMENT3D(#{origin},#{zAxis},#{xAxis});");
+        local.Add($"#{origin}=IFCCARTESIANPOINT((0.0000000,0.0000000,0.0000000));");
+        local.Add($"#{zAxis}=IFCDIRECTION((0.0000000,0.0000000,1.0000000));");
+        local.Add($"#{xAxis}=IFCDIRECTION((1.0000000,0.0000000,0.0000000));");
+        local.Add($"#{productShape}=IFCPRODUCTDEFINITIONSHAPE($,$,(#{shapeRep}));");
+        local.Add($"#{shapeRep}=IFCSHAPEREPRESENTATION(#22,'Body','Brep',(#{brep}));");
+        local.Add($"#{brep}=IFCFACETEDBREP(#{shell});");
+        local.Add($"#{brepStyledItem}=IFCSTYLEDITEM(#{brep},(#{brepStyleAssignment}),$);");
+        local.Add($"#{brepStyleAssignment}=IFCPRESENTATIONSTYLEASSIGNMENT((#{brepSurfaceStyle}));");
+        local.Add($"#{brepSurfaceStyle}=IFCSURFACESTYLE($,.BOTH.,(#{brepRendering}));");
+        local.Add($"#{brepRendering}=IFCSURFACESTYLERENDERING(#{brepColour},$,$,$,$,$,$,$,.NOTDEFINED.);");
+        local.Add($"#{brepColour}=IFCCOLOURRGB($,{Rgb(color.R)},{Rgb(color.G)},{Rgb(color.B)});");
 
         // All referenced triangles [triangle]-{vertice}
         var faceLines = new List<string>();
-        var face = new List<string>();
+        var faceRefs = new List<string>();
         var realFaces = new List<ExportPoint[]>();
-        foreach (var tri in faces)
+        foreach (var polygon in faces)
         {
-            if (tri.Length != 3 && tri.Length != 4) continue;
-            int f = Alloc(), lpB = Alloc(), pL = Alloc();
-            var pedge = new int[tri.Length];
-            for (int k = 0; k < tri.Length; k++) pedge[k] = Alloc();
+            if (polygon.Length != 3 && polygon.Length != 4) continue;
+            int face = Alloc(), bound = Alloc(), loop = Alloc();
+            var vertices = new int[polygon.Length];
+            for (int k = 0; k < polygon.Length; k++) vertices[k] = Alloc();
 
-            face.Add($"#{f}");
-            faceLines.Add($"#{f}=IFCFACE((#{lpB}));");
-            faceLines.Add($"#{lpB}=IFCFACEOUTERBOUND(#{pL},.T.);");
-            faceLines.Add($"#{pL}=IFCPOLYLOOP(({string.Join(",", pedge.Select(id => $"#{id}"))}));");
-            for (int i = 0; i < tri.Length; i++)
-                faceLines.Add($"#{pedge[i]}=IFCCARTESIANPOINT(({Pt(tri[i])}));");
+            faceRefs.Add($"#{face}");
+            faceLines.Add($"#{face}=IFCFACE((#{bound}));");
+            faceLines.Add($"#{bound}=IFCFACEOUTERBOUND(#{loop},.T.);");
+            faceLines.Add($"#{loop}=IFCPOLYLOOP(({string.Join(",", vertices.Select(id => $"#{id}"))}));");
+            for (int i = 0; i < polygon.Length; i++)
+                faceLines.Add($"#{vertices[i]}=IFCCARTESIANPOINT(({Pt(polygon[i])}));");
 
-            realFaces.Add(tri);
+            realFaces.Add(polygon);
         }
-        local.Add($"#{shl}=IFCCLOSEDSHELL(({string.Join(",", face)}));");
+        local.Add($"#{shell}=IFCCLOSEDSHELL(({string.Join(",", faceRefs)}));");
 
         // <- {Ifc property set}
         local.AddRange(faceLines);
-        WriteProperties(local, props, propertyWhitelist, rSb, shpRep);
+        WriteProperties(local, props, propertyWhitelist, proxy, shapeRep);
         Lines.AddRange(local);
         objWriter?.BeginEntity(label, props);
         objWriter?.WriteSolidFaces(color, realFaces);
@@ -226,28 +226,28 @@ public sealed class IfcWriter
         string partGuid = PropOr(props, "Part GUID", "");
         string guidRef = string.IsNullOrEmpty(partGuid) ? "$" : $"'{Esc(partGuid)}'";
         var local = new List<string>();
-        int rCs = Alloc(), rSb = Alloc();
-        int spLp = Alloc(), spAx = Alloc(), spL = Alloc(), spCp = Alloc(), spDz = Alloc();
-        int repG = Alloc(), spR = Alloc(), pl = Alloc();
+        int containedRel = Alloc(), proxy = Alloc();
+        int placement = Alloc(), axisPlacement = Alloc(), origin = Alloc(), zAxis = Alloc(), xAxis = Alloc();
+        int productShape = Alloc(), shapeRep = Alloc(), polyline = Alloc();
         var pts = new int[points.Count];
         for (int i = 0; i < points.Count; i++) pts[i] = Alloc();
 
         string g = NewGuid();
-        local.Add($"#{rCs}=IFCRELCONTAINEDINSPATIALSTRUCTURE('{g}',#7,$,$,(#{rSb}),#23);");
+        local.Add($"#{containedRel}=IFCRELCONTAINEDINSPATIALSTRUCTURE('{g}',#7,$,$,(#{proxy}),#23);");
         g = PartGuidOrNew(props);
-        local.Add($"#{rSb}=IFCBUILDINGELEMENTPROXY('{g}',#7,'{elemLabel}','',$,#{spLp},#{repG},{guidRef},.ELEMENT.);");
-        local.Add($"#{spLp}=IFCLOCALPLACEMENT(#24,#{spAx});");
-        local.Add($"#{spAx}=IFCAXIS2PLACEMENT3D(#{spL},#{spCp},#{spDz});");
-        local.Add($"#{spL}=IFCCARTESIANPOINT((0.0000000,0.0000000,0.0000000));");
-        local.Add($"#{spCp}=IFCDIRECTION((0.0000000,0.0000000,1.0000000));");
-        local.Add($"#{spDz}=IFCDIRECTION((1.0000000,0.0000000,0.0000000));");
-        local.Add($"#{repG}=IFCPRODUCTDEFINITIONSHAPE($,$,(#{spR}));");
-        local.Add($"#{spR}=IFCSHAPEREPRESENTATION(#21,'Body','Curve3D',(#{pl}));");
-        local.Add($"#{pl}=IFCPOLYLINE(({string.Join(",", pts.Select(id => $"#{id}"))}));");
+        local.Add($"#{proxy}=IFCBUILDINGELEMENTPROXY('{g}',#7,'{elemLabel}','',$,#{placement},#{productShape},{guidRef},.ELEMENT.);");
+        local.Add($"#{placement}=IFCLOCALPLACEMENT(#24,#{axisPlacement});");
+        local.Add($"#{axisPlacement}=IFCAXIS2PLACEMENT3D(#{origin},#{zAxis},#{xAxis});");
+        local.Add($"#{origin}=IFCCARTESIANPOINT((0.0000000,0.0000000,0.0000000));");
+        local.Add($"#{zAxis}=IFCDIRECTION((0.0000000,0.0000000,1.0000000));");
+        local.Add($"#{xAxis}=IFCDIRECTION((1.0000000,0.0000000,0.0000000));");
+        local.Add($"#{productShape}=IFCPRODUCTDEFINITIONSHAPE($,$,(#{shapeRep}));");
+        local.Add($"#{shapeRep}=IFCSHAPEREPRESENTATION(#21,'Body','Curve3D',(#{polyline}));");
+        local.Add($"#{polyline}=IFCPOLYLINE(({string.Join(",", pts.Select(id => $"#{id}"))}));");
         for (int i = 0; i < points.Count; i++)
             local.Add($"#{pts[i]}=IFCCARTESIANPOINT(({Pt(points[i])}));");
 
-        WriteProperties(local, props, propertyWhitelist, rSb, spR);
+        WriteProperties(local, props, propertyWhitelist, proxy, shapeRep);
         Lines.AddRange(local);
     }
 
@@ -257,28 +257,28 @@ public sealed class IfcWriter
     {
         string elemLabel = Esc(label);
         var local = new List<string>();
-        int rCs = Alloc(), rSa = Alloc();
-        int spLp = Alloc(), spAx = Alloc(), spL = Alloc(), spCp = Alloc(), spDz = Alloc();
-        int repG = Alloc(), spR = Alloc(), pt = Alloc();
+        int containedRel = Alloc(), annotation = Alloc();
+        int placement = Alloc(), axisPlacement = Alloc(), origin = Alloc(), zAxis = Alloc(), xAxis = Alloc();
+        int productShape = Alloc(), shapeRep = Alloc(), point = Alloc();
 
         string g = NewGuid();
-        local.Add($"#{rCs}=IFCRELCONTAINEDINSPATIALSTRUCTURE('{g}',#7,$,$,(#{rSa}),#23);");
+        local.Add($"#{containedRel}=IFCRELCONTAINEDINSPATIALSTRUCTURE('{g}',#7,$,$,(#{annotation}),#23);");
         g = PartGuidOrNew(props);
-        local.Add($"#{rSa}=IFCANNOTATION('{g}',#7,'{elemLabel}','{Esc(text)}',$,#{spLp},#{repG});");
-        local.Add($"#{spLp}=IFCLOCALPLACEMENT(#24,#{spAx});");
-        local.Add($"#{spAx}=IFCAXIS2PLACEMENT3D(#{spL},#{spCp},#{spDz});");
-        local.Add($"#{spL}=IFCCARTESIANPOINT((0.0000000,0.0000000,0.0000000));");
-        local.Add($"#{spCp}=IFCDIRECTION((0.0000000,0.0000000,1.0000000));");
-        local.Add($"#{spDz}=IFCDIRECTION((1.0000000,0.0000000,0.0000000));");
-        local.Add($"#{repG}=IFCPRODUCTDEFINITIONSHAPE($,$,(#{spR}));");
-        local.Add($"#{spR}=IFCSHAPEREPRESENTATION(#21,'Annotation','Point',(#{pt}));");
-        local.Add($"#{pt}=IFCCARTESIANPOINT(({Pt(position)}));");
+        local.Add($"#{annotation}=IFCANNOTATION('{g}',#7,'{elemLabel}','{Esc(text)}',$,#{placement},#{productShape});");
+        local.Add($"#{placement}=IFCLOCALPLACEMENT(#24,#{axisPlacement});");
+        local.Add($"#{axisPlacement}=IFCAXIS2PLACEMENT3D(#{origin},#{zAxis},#{xAxis});");
+        local.Add($"#{origin}=IFCCARTESIANPOINT((0.0000000,0.0000000,0.0000000));");
+        local.Add($"#{zAxis}=IFCDIRECTION((0.0000000,0.0000000,1.0000000));");
+        local.Add($"#{xAxis}=IFCDIRECTION((1.0000000,0.0000000,0.0000000));");
+        local.Add($"#{productShape}=IFCPRODUCTDEFINITIONSHAPE($,$,(#{shapeRep}));");
+        local.Add($"#{shapeRep}=IFCSHAPEREPRESENTATION(#21,'Annotation','Point',(#{point}));");
+        local.Add($"#{point}=IFCCARTESIANPOINT(({Pt(position)}));");
 
-        WriteProperties(local, props, propertyWhitelist, rSa, spR);
+        WriteProperties(local, props, propertyWhitelist, annotation, shapeRep);
         Lines.AddRange(local);
     }
 
-    private int Alloc() => ++_c1;
+    private int Alloc() => ++_lastId;
 
     /// <summary>Writes a whitelist filtered property set and assigns it to the entity.</summary>
     private void WriteProperties(List<string> local, IReadOnlyDictionary<string, string> props,
@@ -289,11 +289,11 @@ public sealed class IfcWriter
             : props.Keys).ToList();
         if (keys.Count == 0) return;
 
-        int lay = Alloc(), rel = Alloc(), pset = Alloc();
+        int layerAssignment = Alloc(), rel = Alloc(), pset = Alloc();
         var vals = new int[keys.Count];
         for (int i = 0; i < keys.Count; i++) vals[i] = Alloc();
 
-        local.Add($"#{lay}=IFCPRESENTATIONLAYERASSIGNMENT('ACAD2IFC',$,(#{shapeRepId}),$);");
+        local.Add($"#{layerAssignment}=IFCPRESENTATIONLAYERASSIGNMENT('ACAD2IFC',$,(#{shapeRepId}),$);");
         string g = NewGuid();
         local.Add($"#{rel}=IFCRELDEFINESBYPROPERTIES('{g}',#7,$,$,(#{ownerId}),#{pset});");
         g = NewGuid();
