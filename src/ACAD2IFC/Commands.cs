@@ -211,11 +211,11 @@ namespace ACAD2IFC
         public static void ShowLicense()
         {
             LicenseStatus s = AppLicense.Manager.Refresh();
-            ExportLimits L = AppLicense.Limits;
-            string sizeLine = L.MaxEntitiesPerExport == null
+            ExportLimits limits = AppLicense.Limits;
+            string sizeLine = limits.MaxEntitiesPerExport == null
                 ? "No limit (licensed)."
-                : "Free edition: up to " + L.MaxEntitiesPerExport.Value + " entities per export, " +
-                                          L.MaxBatchFiles.Value + " files per batch.";
+                : "Free edition: up to " + limits.MaxEntitiesPerExport.Value + " entities per export, " +
+                                          limits.MaxBatchFiles.Value + " files per batch.";
             WriteMessage("\nACAD2IFC licence: " + s.State + " — " + s.Message);
             WriteMessage("\nMachine ID: " + AppLicense.Manager.MachineId + " (send this to Talledex to get a licence for this computer)");
             WriteMessage("\n" + sizeLine);
@@ -253,7 +253,7 @@ namespace ACAD2IFC
             List<string> ifcProps;
             if (!TryLoadCommonConfig(ed, out settings, out typeSettings, out ifcProps)) return;
 
-            var propTags = PropertiesSettings.Load().PropertyWhitelist;
+            var propertyWhitelist = PropertiesSettings.Load().PropertyWhitelist;
 
             Directory.CreateDirectory(OutputFolder);
             string[] paths = MakeOutputPaths(suffix, dwgBaseName, settings);
@@ -263,7 +263,7 @@ namespace ACAD2IFC
 
             int? maxEntities = AppLicense.Limits.MaxEntitiesPerExport;
             ExportResult result = ExportEngine.RunExport(
-                db, ed, ids, settings, typeSettings, ifcProps, propTags,
+                db, ed, ids, settings, typeSettings, ifcProps, propertyWhitelist,
                 path, objPath, mtlPath,
                 maxEntities, ProgressSink);
 
@@ -286,7 +286,7 @@ namespace ACAD2IFC
             EntityTypeSettings typeSettings;
             List<string> ifcProps;
             if (!TryLoadCommonConfig(activeEd, out settings, out typeSettings, out ifcProps)) return;
-            var propTags = PropertiesSettings.Load().PropertyWhitelist;
+            var propertyWhitelist = PropertiesSettings.Load().PropertyWhitelist;
 
             int? maxEntities = AppLicense.Limits.MaxEntitiesPerExport;
             int? maxFiles    = AppLicense.Limits.MaxBatchFiles;
@@ -324,12 +324,12 @@ namespace ACAD2IFC
                     Directory.CreateDirectory(OutputFolder);
                     string outName = tag;
                     for (int n = 2; !usedNames.Add(outName); n++) outName = tag + "_" + n;
-                    string[] bp = MakeOutputPaths(outName, outName, settings);
-                    string path = bp[0];
-                    string objPath = bp[1];
-                    string mtlPath = bp[2];
+                    string[] paths = MakeOutputPaths(outName, outName, settings);
+                    string path = paths[0];
+                    string objPath = paths[1];
+                    string mtlPath = paths[2];
                     ExportResult result = ExportEngine.RunExport(
-                        db, activeEd, ids, settings, typeSettings, ifcProps, propTags,
+                        db, activeEd, ids, settings, typeSettings, ifcProps, propertyWhitelist,
                         path, objPath, mtlPath,
                         maxEntities, ProgressSink);
 

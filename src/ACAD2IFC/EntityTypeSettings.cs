@@ -21,7 +21,7 @@ namespace ACAD2IFC
         public static EntityTypeSettings Load()
         {
             var s = new EntityTypeSettings();
-            System.IO.Directory.CreateDirectory(MeshSettings.ConfigFolder);
+            Directory.CreateDirectory(MeshSettings.ConfigFolder);
             if (!File.Exists(FilePath)) { s.Save(); return s; }
             foreach (var line in File.ReadAllLines(FilePath))
             {
@@ -38,7 +38,7 @@ namespace ACAD2IFC
 
         public void Save()
         {
-            System.IO.Directory.CreateDirectory(MeshSettings.ConfigFolder);
+            Directory.CreateDirectory(MeshSettings.ConfigFolder);
             var lines = new List<string>
             {
                 "TypeWhitelist;" + (TypeWhitelist == null ? "(all)" : string.Join("|", TypeWhitelist)),

@@ -63,7 +63,7 @@ namespace ACAD2IFC
             writer.WriteHeader(ifcProps, metersPerUnit);
             var objWriter = new ObjWriter(Path.GetFileName(mtlPath), metersPerUnit);
 
-            var progress = new Autodesk.AutoCAD.Runtime.ProgressMeter();
+            var progress = new ProgressMeter();
             progress.Start("ACAD2IFC: exporting entities to IFC...");
             progress.SetLimit(ids.Count);
 
@@ -213,20 +213,19 @@ namespace ACAD2IFC
         private static bool WriteSolidEntity(Entity sol, string label, Dictionary<string, string> props,
             MeshSettings settings, HashSet<string> propertyWhitelist, IfcWriter writer, ObjWriter objWriter)
         {
-            System.Drawing.Color an;
+            ExportColor color;
             try
             {
                 var c = sol.Color.ColorValue;
-                an = System.Drawing.Color.FromArgb(c.A, c.R, c.G, c.B);
+                color = new ExportColor(c.R, c.G, c.B);
             }
-            catch { an = System.Drawing.Color.FromArgb(255, 180, 180, 180); }
-            var color = new ExportColor(an.R, an.G, an.B);
+            catch { color = ExportColor.DefaultGray; }
 
             double diag;
             try
             {
                 var ext = sol.GeometricExtents;
-                diag = ext.MinPoint.GetVectorTo(sol.GeometricExtents.MaxPoint).Length;
+                diag = ext.MinPoint.GetVectorTo(ext.MaxPoint).Length;
             }
             catch { diag = 1.0; }
             if (diag <= 0) diag = 1.0;
@@ -302,7 +301,7 @@ namespace ACAD2IFC
                 }
                 for (int i = 0; i <= WireframeSamples; i++)
                 {
-                    double param = p0 + (p1 - p0) * i / (double)WireframeSamples;
+                    double param = p0 + (p1 - p0) * i / WireframeSamples;
                     pts.Add(ToExportPoint(curve.GetPointAtParameter(param)));
                 }
             }
