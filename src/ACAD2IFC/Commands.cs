@@ -99,6 +99,7 @@ namespace ACAD2IFC
                 MessageForAdding = "\nSelect entities to scan for types (Enter = scan the whole drawing): "
             };
             var sel = ed.GetSelection(opts);
+            if (sel.Status == PromptStatus.Cancel) return;   // Escape; Enter with nothing selected comes back as Error
 
             SortedDictionary<string, EntityTypeInfo> found;
             using (var tr = db.TransactionManager.StartTransaction())

@@ -136,15 +136,17 @@ namespace ACAD2IFC
         /// <summary>Para comandos cortos (configuración, licencia) sin barra de progreso.</summary>
         private void RunModal(Action action)
         {
+            Action<string> previous = Commands.LogSink;   // la de una exportación en curso, si la hay
             Commands.LogSink = AppendLog;
             try { action(); }
-            finally { Commands.LogSink = null; }
+            finally { Commands.LogSink = previous; }
         }
 
         /// <summary>Ejecuta una exportación con log y barra de progreso; los botones se desactivan
         /// durante la ejecución para que no se lancen dos exportaciones a la vez.</summary>
         private void RunWithProgress(Action action)
         {
+            if (!_btnExport.Enabled) return;   // ya hay una exportación en curso (el menú sigue activo mientras la barra bombea mensajes)
             SetButtonsEnabled(false);
             _progress.Style = ProgressBarStyle.Blocks;
             _progress.Value = 0;

@@ -43,12 +43,13 @@ namespace Autodesk.AutoCAD.EditorInput
         public void WriteMessage(string message) => Console.Write(message);
 
         /// <summary>Prints the prompt and reads one line: ALL selects model space, handles
-        /// select those entities; an empty line or the end of input cancels.</summary>
+        /// select those entities; an empty line (Enter) selects nothing and the end of input
+        /// (Escape) cancels.</summary>
         public PromptSelectionResult GetSelection(PromptSelectionOptions options)
         {
             Console.Write(options.MessageForAdding);
             var line = Console.In.ReadLine()?.Trim();
-            if (string.IsNullOrEmpty(line)) return new PromptSelectionResult(PromptStatus.Cancel, null);
+            if (line == null) return new PromptSelectionResult(PromptStatus.Cancel, null);
             var handles = line.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries);
             var ids = _db.ModelSpace.Entities
                 .Where(e => line.Equals("ALL", StringComparison.OrdinalIgnoreCase)
