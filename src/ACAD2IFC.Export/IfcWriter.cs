@@ -80,9 +80,11 @@ public sealed class IfcWriter
     private static string Rgb(byte component) =>
         (0.00390625f * component).ToString("0.0000000", CultureInfo.InvariantCulture);
 
-    // IFC string escaping: single quotes are doubled, line breaks become spaces.
+    // IFC string escaping: backslashes and single quotes are doubled, line breaks become spaces,
+    // non-ASCII characters are written as \X2\hhhh\X0\.
     private static string Esc(string? s) =>
-        string.IsNullOrEmpty(s) ? "" : s!.Replace("'", "''").Replace("\r", " ").Replace("\n", " ");
+        string.IsNullOrEmpty(s) ? "" : string.Concat(s!.Replace("\\", "\\\\").Replace("'", "''").Replace("\r", " ").Replace("\n", " ")
+            .Select(c => c > '~' ? $"\\X2\\{(int)c:X4}\\X0\\" : c.ToString()));
 
     public void WriteHeader(IReadOnlyList<string> ifcProps, double metersPerUnit)
     {
